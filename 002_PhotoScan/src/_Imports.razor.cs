@@ -1,0 +1,12 @@
+global using global::Microsoft.AspNetCore.Components;
+global using global::Microsoft.AspNetCore.Components.Forms;
+global using global::Microsoft.AspNetCore.Components.Routing;
+global using global::Microsoft.AspNetCore.Components.Web;
+global using global::Microsoft.JSInterop;
+global using global::PhotoScan;
+global using global::PhotoScan.App;
+global using global::System;
+global using global::System.Collections.Generic;
+global using global::System.IO;
+global using global::System.Linq;
+global using global::System.Threading.Tasks;
