@@ -625,15 +625,15 @@ public sealed class CatalogRepository(CatalogDb db)
         foreach (var tag in PhoneTags.Everything)
             byTag[tag] = events.Count(e => e.Stills.Any(s => s.Detections.Any(d => d.Tag == tag)));
 
-        // Found and NotFound split each kind, so PhotoFound plus PhotoNotFound equals Photo, and
+        // Found and NotFound split each kind, so PhotosWithObjects plus PhotosWithoutObjects equals PhotosTotal, and
         // the same holds for videos.
         return new ScanStatistics(
-            Photo: Kind("Photo", _ => true), PhotoFound: Kind("Photo", Found), PhotoNotFound: Kind("Photo", Clean),
-            Video: Kind("Video", _ => true), VideoFound: Kind("Video", Found), VideoNotFound: Kind("Video", r => !Found(r)),
-            Sequences: flagged + clean, SequencesFound: flagged, SequencesNotFound: clean,
-            ByTag: byTag,
-            PhotoCleared: rows.Count(r => r.Kind == "Photo" && r.Status == "Deleted"),
-            VideoCleared: rows.Count(r => r.Kind == "Video" && r.Status == "Deleted"),
+            PhotosTotal: Kind("Photo", _ => true), PhotosWithObjects: Kind("Photo", Found), PhotosWithoutObjects: Kind("Photo", Clean),
+            VideosTotal: Kind("Video", _ => true), VideosWithObjects: Kind("Video", Found), VideosWithoutObjects: Kind("Video", r => !Found(r)),
+            EventsTotal: flagged + clean, EventsWithObjects: flagged, EventsEmpty: clean,
+            EventsPerTag: byTag,
+            RemovedPhotos: rows.Count(r => r.Kind == "Photo" && r.Status == "Deleted"),
+            RemovedVideos: rows.Count(r => r.Kind == "Video" && r.Status == "Deleted"),
             Errors: errors, 0);
     }
 

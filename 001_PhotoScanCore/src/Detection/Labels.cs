@@ -70,7 +70,7 @@ public sealed record DetectionResult(
     float Y,
     float W,
     float H,
-    string Note,
+    string? Note = null,
     double? FrameSeconds = null);
 
 /// <summary>

@@ -85,7 +85,7 @@ public sealed class PersonDetector : IDisposable
                     var cy = (data[row + 1] + gy) * stride;
                     var w = MathF.Exp(data[row + 2]) * stride;
                     var h = MathF.Exp(data[row + 3]) * stride;
-                    raw.Add(lb.ToImageBox(MdClass.PersonClass, score, cx, cy, w, h, image.Width, image.Height));
+                    raw.Add(lb.ToImageBox(MdClass.Person, score, cx, cy, w, h, image.Width, image.Height));
                 }
             }
         }

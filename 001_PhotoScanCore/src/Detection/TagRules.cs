@@ -78,7 +78,7 @@ public static class TagRules
             return new DetectionResult("Other", category, box.Score,
                 box.X, box.Y, box.W, box.H, UncertainNote);
 
-        if (box.ClassId == MdClass.AnimalClass)
+        if (box.ClassId == MdClass.Animal)
             return new DetectionResult(
                 "Animal", category,
                 box.Score, box.X, box.Y, box.W, box.H);
@@ -87,12 +87,12 @@ public static class TagRules
         // label, such as car, under Other.
         return box.ClassId switch
         {
-            MdClass.PersonClass => new DetectionResult("Person", category, box.Score, box.X, box.Y, box.W, box.H),
+            MdClass.Person => new DetectionResult("Person", category, box.Score, box.X, box.Y, box.W, box.H),
             // No vehicle verdict means the classifier never ran: a confident vehicle
             // with no verdict is not shown as Truck.
-            MdClass.VehicleClass when vehicle?.IsTruck == true
+            MdClass.Vehicle when vehicle?.IsTruck == true
                 => new DetectionResult("Truck", vehicle.Label, box.Score, box.X, box.Y, box.W, box.H),
-            MdClass.VehicleClass => new DetectionResult("Other", vehicle?.Label ?? "vehicle", box.Score, box.X, box.Y, box.W, box.H),
+            MdClass.Vehicle => new DetectionResult("Other", vehicle?.Label ?? "vehicle", box.Score, box.X, box.Y, box.W, box.H),
             _ => new DetectionResult("Other", category, box.Score, box.X, box.Y, box.W, box.H),
         };
     }
