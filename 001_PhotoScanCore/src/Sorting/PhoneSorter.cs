@@ -32,7 +32,7 @@ public sealed class PhoneSorter
             // A file lying directly in the root has no separator, so its first segment is its own
             // name; the separator check below keeps such a file from counting as sorted.
             string firstFolder = f.RelPath.Split('\\', '/')[0];
-            if (f.RelPath.Contains('\\') && firstFolder.Equals(f.Tag, StringComparison.OrdinalIgnoreCase))
+            if (f.RelPath.IndexOfAny(['\\', '/']) >= 0 && firstFolder.Equals(f.Tag, StringComparison.OrdinalIgnoreCase))
             { already++; continue; }                              // already as sorted as it gets
             if (RecycleBin(f.RelPath)) continue;                  // rescanned deleted copies stay put
             // The whole relative path goes under the tag folder, keeping subfolders: tag "Pixel"
