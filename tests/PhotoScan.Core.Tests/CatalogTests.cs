@@ -76,6 +76,21 @@ public class CatalogTests
     }
 
     [Fact]
+    public void CatalogDb_GivenABareFileName_MakesItsFoldersInTheCurrentFolder()
+    {
+        using var t = new TempFolder();
+        var before = Directory.GetCurrentDirectory();
+        Directory.SetCurrentDirectory(t.Root);
+        try
+        {
+            var db = new CatalogDb("photoscan.db");
+            Assert.True(Directory.Exists(Path.Combine(t.Root, "thumbs")));
+            Assert.True(Directory.Exists(Path.Combine(t.Root, "frames")));
+        }
+        finally { Directory.SetCurrentDirectory(before); }
+    }
+
+    [Fact]
     public void SettingsStore_SavesAndLoads_AndStartsFreshWithoutAGoodFile()
     {
         using var t = new TempFolder();

@@ -60,6 +60,20 @@ public class ScanTests
     }
 
     [Fact]
+    public async Task PhoneScan_TakesPathsThatDifferOnlyInCase_AsOneEvent()
+    {
+        using var t = new TempFolder();
+        Jpeg(t.File("DCIM/a.jpg"), Blue);
+        Jpeg(t.File("DCIM/A.jpg"), Blue);
+        var repo = t.Catalog();
+
+        var summary = await Scans.Run(repo, t.Cards, new PhoneColourDetector(), source: DataSources.Phone);
+
+        Assert.Equal((2, 2, 0), (summary.Total, summary.Scanned, summary.Errors));
+        Assert.Single(repo.QueryEvents(new ResultFilter()));
+    }
+
+    [Fact]
     public async Task PausedScan_WaitsForResume_AndCancelledScan_KeepsWhatWasDone()
     {
         using var t = new TempFolder();

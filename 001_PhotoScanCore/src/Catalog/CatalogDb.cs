@@ -21,7 +21,7 @@ public sealed class CatalogDb
     {
         DbPath = dbPath;
         // A bare file name has no directory part, so the current directory is used.
-        string dir = Path.GetDirectoryName(dbPath) ?? ".";
+        string dir = Path.GetDirectoryName(dbPath) is { Length: > 0 } d ? d : ".";
         Directory.CreateDirectory(dir);
         ThumbsFolder = Path.Combine(dir, "thumbs");
         Directory.CreateDirectory(ThumbsFolder);

@@ -153,10 +153,10 @@ public static class PreviewMaker
             canvas.DrawImage(source, new SkiaSharp.SKRect(0, 0, Width, height),
                 new SkiaSharp.SKSamplingOptions(SkiaSharp.SKFilterMode.Linear, SkiaSharp.SKMipmapMode.Linear));
         }
-        // The JPEG quality is 80, and the encoded data is disposed after being copied to the
-        // returned array.
-        using var encoded = SkiaSharp.SKImage.FromBitmap(scaled)
-            .Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, 80);
+        // The JPEG quality is 80, and the image and encoded data are disposed after being copied
+        // to the returned array.
+        using var scaledImage = SkiaSharp.SKImage.FromBitmap(scaled);
+        using var encoded = scaledImage.Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, 80);
         return encoded.ToArray();
     }
 }

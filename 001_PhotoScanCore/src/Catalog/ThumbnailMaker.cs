@@ -38,7 +38,8 @@ public static class ThumbnailMaker
         // This check is only a fast path, since two threads can both pass it before either writes;
         // WriteAtomically handles that race.
         if (File.Exists(path)) return;
-        using var jpeg = SKImage.FromBitmap(image).Encode(SKEncodedImageFormat.Jpeg, 92);
+        using var copy = SKImage.FromBitmap(image);
+        using var jpeg = copy.Encode(SKEncodedImageFormat.Jpeg, 92);
         WriteAtomically(path, jpeg);
     }
 

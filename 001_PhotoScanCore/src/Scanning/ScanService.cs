@@ -97,7 +97,7 @@ public sealed class ScanService
         // landscape. Each photo is its own event, so the event view reads as the contact
         // sheet it is, and the trail-cam trips underneath are left alone.
         var eventOf = IsPhone
-            ? walk.Photos.ToDictionary(f => f.RelPath, f => f.RelPath, StringComparer.OrdinalIgnoreCase)
+            ? walk.Photos.DistinctBy(f => f.RelPath, StringComparer.OrdinalIgnoreCase).ToDictionary(f => f.RelPath, f => f.RelPath, StringComparer.OrdinalIgnoreCase)
             : EventGrouper.Group(walk.Photos.Concat(walk.Videos)
                 .Select(f => new EventFile(f.RelPath, f.Kind == "Video", FileTime(f.ModifiedUtc))));
         // Written for every walked file, skipped ones included, before any detection starts. The
@@ -160,13 +160,16 @@ public sealed class ScanService
             }
         }
 
-        // On a re-run, skipped files may already have findings worth counting.
+        // On a re-run, skipped files may already have findings worth counting. Re-queued files
+        // are left out, since they add their hits again when processed.
         if (skipped > 0)
         {
+            var requeued = pending.Select(p => p.RelPath).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var stored = _repo.QueryResults(new ResultFilter(FolderId: folderId)).Where(r => !requeued.Contains(r.RelPath)).ToList();
             // Tags the catalogue reports that are not in the seeded set are ignored.
-            foreach (var (t, n) in _repo.CountByTag(folderId))
-                if (tagCounts.ContainsKey(t)) tagCounts[t] = n;
-            withFindings = _repo.GetStatistics(folderId) is { } st ? st.PhotosWithObjects + st.VideosWithObjects : 0;
+            foreach (var t in stored.SelectMany(r => r.Detections.Select(d => d.Tag).Distinct()))
+                if (tagCounts.ContainsKey(t)) tagCounts[t]++;
+            withFindings = stored.Count;
         }
 
         // Shown from the word go, not at the first finished photo: the first one can take

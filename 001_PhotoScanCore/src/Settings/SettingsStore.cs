@@ -21,7 +21,7 @@ public sealed class SettingsStore
             return File.Exists(_path)
                 ? JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(_path)) ?? new() : new();
         }
-        catch (Exception ex) when (ex is JsonException or IOException) { return new(); }
+        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException) { return new(); }
     }
 
     public void Save(AppSettings settings)
