@@ -87,6 +87,11 @@ public class Cleanup : ComponentBase
     /// Zero-based index of the table page; Preview resets it to 0.
     /// </summary>
     private int _page;
+    /// <summary>
+    /// Key of the Actions select; OnAction bumps it, so the select is drawn afresh at Choose...
+    /// and the same action can be picked again.
+    /// </summary>
+    private int _actionKey;
 
     /// <summary>
     /// Batch staged for deletion and waiting for confirmation. While it is set, the warning panel
@@ -319,6 +324,7 @@ public class Cleanup : ComponentBase
                 builder.OpenElement(87, "label");
                 builder.AddMarkupContent(88, "Actions\n                    ");
                 builder.OpenElement(89, "select");
+                builder.SetKey(_actionKey);
                 // The select has no bound value, so each choice reaches OnAction through its raw
                 // option value.
                 builder.AddAttribute(90, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, OnAction));
@@ -1036,7 +1042,7 @@ public class Cleanup : ComponentBase
         {
             // UseShellExecute lets the operating system open the file with its default program for
             // that file type. Any failure to start lands in the alert card.
-            Process.Start(new ProcessStartInfo(video.FullPath) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(video.FullPath) { UseShellExecute = true })?.Dispose();
         }
         catch (Exception ex)
         {
@@ -1111,6 +1117,7 @@ public class Cleanup : ComponentBase
     /// <summary>Runs one of the Actions choices.</summary>
     private async Task OnAction(ChangeEventArgs e)
     {
+        _actionKey++;
         // The raw option value picks the action. A missing value becomes the empty Choose...
         // value, which matches no case and does nothing.
         switch (e.Value?.ToString() ?? "")

@@ -276,7 +276,7 @@ public partial class Results
         {
             // With shell execution, Windows starts the program registered for the video's file
             // type.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true })?.Dispose();
         }
         catch (Exception exception)
         {

@@ -68,6 +68,7 @@ public partial class Sort : ComponentBase
         }
         catch (Exception ex)
         {
+            _preview = null;
             _error = "The preview could not be made: " + ex.Message
                 + " If a scan is running, wait for it to finish, then press Refresh preview.";
         }

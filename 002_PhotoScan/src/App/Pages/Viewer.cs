@@ -82,6 +82,11 @@ public class Viewer : ComponentBase, IAsyncDisposable
     /// </summary>
     private string? _photo;
     /// <summary>
+    /// Bumped by each load and each ShowSelected, so a slower earlier one that finishes after a
+    /// newer one writes nothing.
+    /// </summary>
+    private int _loads, _shows;
+    /// <summary>
     /// Position of Id in State.ViewIds, or -1 when it is not there; -1 hides the counter and
     /// disables both Previous and Next.
     /// </summary>
@@ -527,12 +532,13 @@ public class Viewer : ComponentBase, IAsyncDisposable
 
     /// <summary>
     /// Blazor calls this whenever the parameters change, and RunDelete calls it directly to reload
-    /// after a delete. Every failure lands in the catch, so _loading is always reset at the end.
+    /// after a delete. Every failure lands in the catch, so the newest load always resets _loading.
     /// </summary>
     protected override async Task OnParametersSetAsync()
     {
         _loading = true;
         _error = null;
+        var load = ++_loads;
 
         try
         {
@@ -542,33 +548,39 @@ public class Viewer : ComponentBase, IAsyncDisposable
 
             var thumbs = State.Repo.Db.ThumbsFolder;
             // The repository and image work runs off the UI thread; the fields it sets are read by
-            // the render that follows the await.
+            // the render that follows the await. One load writes them at a time, and not at all
+            // once a newer load has started.
             await Task.Run(() =>
             {
-                _event = State.Repo.GetEvent(Id);
-                if (_event is { Stills.Count: > 0 })
+                lock (_filePreviews)
                 {
-                    var start = _event.Best;
-                    // With four stills, ?still=2 opens 2, while ?still=9 or no query opens the
-                    // index of Best. If Best is not in the list, IndexOf returns -1 and Math.Max
-                    // turns it into 0.
-                    _selected = StillIndex is { } asked && asked >= 0 && asked < _event.Stills.Count
-                        ? asked
-                        : Math.Max(0, _event.Stills.ToList().IndexOf(start));
-                    _stripThumbs = _event.Stills.Select((s, i) => (s, i))
-                        .ToDictionary(x => x.i, x => Images.Thumbnail(thumbs, x.s.ImageName));
-
-                    // Rebuilt only when the trigger has stills; otherwise the old entries stay,
-                    // but _event ends up null, so nothing reads them.
-                    _filePreviews.Clear();
-                    foreach (var file in _event.Files)
+                    if (load != Volatile.Read(ref _loads)) return;
+                    _event = State.Repo.GetEvent(Id);
+                    if (_event is { Stills.Count: > 0 })
                     {
-                        _filePreviews[file.FileId] = Images.Preview(
-                            System.IO.Path.Combine(_event.FolderPath, file.RelPath),
-                            file.Kind == "Video");
+                        var start = _event.Best;
+                        // With four stills, ?still=2 opens 2, while ?still=9 or no query opens the
+                        // index of Best. If Best is not in the list, IndexOf returns -1 and Math.Max
+                        // turns it into 0.
+                        _selected = StillIndex is { } asked && asked >= 0 && asked < _event.Stills.Count
+                            ? asked
+                            : Math.Max(0, _event.Stills.ToList().IndexOf(start));
+                        _stripThumbs = _event.Stills.Select((s, i) => (s, i))
+                            .ToDictionary(x => x.i, x => Images.Thumbnail(thumbs, x.s.ImageName));
+
+                        // Rebuilt only when the trigger has stills; otherwise the old entries stay,
+                        // but _event ends up null, so nothing reads them.
+                        _filePreviews.Clear();
+                        foreach (var file in _event.Files)
+                        {
+                            _filePreviews[file.FileId] = Images.Preview(
+                                System.IO.Path.Combine(_event.FolderPath, file.RelPath),
+                                file.Kind == "Video");
+                        }
                     }
                 }
             });
+            if (load != _loads) return;
 
             // A trigger whose frames were all removed has nothing to show, so it is reported
             // as no longer in the list.
@@ -582,6 +594,7 @@ public class Viewer : ComponentBase, IAsyncDisposable
         }
         catch (Exception ex)
         {
+            if (load != _loads) return;
             // The catch also clears _photo, so nothing from the earlier trigger is left on screen.
             _error = $"The picture could not be opened: {ex.Message} Go back to the list and try again.";
             _event = null;
@@ -671,9 +684,11 @@ public class Viewer : ComponentBase, IAsyncDisposable
         // from the trigger's own folder by RelPath.
         var frames = State.Repo.Db.FramesFolder;
         var folder = _event.FolderPath;
-        _photo = await Task.Run(() => still.IsFrame
+        var show = ++_shows;
+        var photo = await Task.Run(() => still.IsFrame
             ? Images.Frame(frames, still.ImageName)
             : Images.FullPhoto(System.IO.Path.Combine(folder, still.RelPath)));
+        if (show == _shows) _photo = photo;
     }
 
     private void PlayVideo()
@@ -694,7 +709,7 @@ public class Viewer : ComponentBase, IAsyncDisposable
         try
         {
             // UseShellExecute opens the file in whatever program Windows has set for its type.
-            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })?.Dispose();
         }
         catch (Exception ex)
         {
