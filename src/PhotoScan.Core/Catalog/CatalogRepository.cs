@@ -8,7 +8,6 @@
  * step. Management calls clear a folder and its cached images, list files for cleanup, mark rows
  * deleted, and repoint renamed files.
  */
-using System.Linq;
 using Microsoft.Data.Sqlite;
 using PhotoScan.Core.Detection;
 
@@ -291,7 +290,7 @@ public sealed class CatalogRepository(CatalogDb db)
             findings.TryGetValue(id, out var d) ? d : new List<DetectionResult>());
     }
 
-    private static Dictionary<long, List<DetectionResult>> LoadFindings(Microsoft.Data.Sqlite.SqliteConnection conn, IEnumerable<long> fileIds)
+    private static Dictionary<long, List<DetectionResult>> LoadFindings(SqliteConnection conn, IEnumerable<long> fileIds)
     {
         // Ids go into a set for fast lookup; duplicate ids collapse.
         var ids = fileIds.ToHashSet();
@@ -425,9 +424,9 @@ public sealed class CatalogRepository(CatalogDb db)
         // IS NOT compares NULL-safely: stored NULL with new NULL writes nothing, while stored 'a'
         // with new NULL or stored NULL with new 'a' is written.
         cmd.CommandText = "UPDATE Files SET EventKey = $e WHERE FolderId = $f AND RelPath = $r AND (EventKey IS NOT $e)";
-        var pe = cmd.Parameters.Add("$e", Microsoft.Data.Sqlite.SqliteType.Text);
-        var pf = cmd.Parameters.Add("$f", Microsoft.Data.Sqlite.SqliteType.Integer);
-        var pr = cmd.Parameters.Add("$r", Microsoft.Data.Sqlite.SqliteType.Text);
+        var pe = cmd.Parameters.Add("$e", SqliteType.Text);
+        var pf = cmd.Parameters.Add("$f", SqliteType.Integer);
+        var pr = cmd.Parameters.Add("$r", SqliteType.Text);
         // The folder id is bound once, since it is the same for every row.
         pf.Value = folderId;
         foreach (var (relPath, key) in eventKeyByRelPath)
@@ -441,7 +440,7 @@ public sealed class CatalogRepository(CatalogDb db)
 
     /// <summary>Done and Deleted file rows of `folderId` (or of every folder when null), ordered by
     /// folder and relative path. A file without an event key uses its relative path as one.</summary>
-    private List<CatalogRepository.FileRow> LoadFileRows(Microsoft.Data.Sqlite.SqliteConnection conn, long? folderId)
+    private List<FileRow> LoadFileRows(SqliteConnection conn, long? folderId)
     {
         // Error rows are left out, so callers that need error counts query them separately.
         using var cmd = conn.CreateCommand();
@@ -454,10 +453,10 @@ public sealed class CatalogRepository(CatalogDb db)
             ORDER BY f.FolderId, f.RelPath
             """;
         cmd.Parameters.AddWithValue("$folder", folderId ?? (object)DBNull.Value);
-        var rows = new List<CatalogRepository.FileRow>();
+        var rows = new List<FileRow>();
         using var rd = cmd.ExecuteReader();
         while (rd.Read())
-            rows.Add(new CatalogRepository.FileRow(rd.GetInt64(0), rd.GetInt64(1), rd.GetString(2), rd.GetString(3),
+            rows.Add(new FileRow(rd.GetInt64(0), rd.GetInt64(1), rd.GetString(2), rd.GetString(3),
                 rd.GetString(4), rd.IsDBNull(5) ? null : rd.GetString(5),
                 rd.IsDBNull(6) ? null : rd.GetString(6), rd.GetString(7), rd.GetString(8), rd.GetInt64(9),
                 rd.IsDBNull(10) ? null : rd.GetInt32(10)));
@@ -465,7 +464,7 @@ public sealed class CatalogRepository(CatalogDb db)
     }
 
     /// <summary>Every detection in the catalog keyed by file id, ordered by frame, then score.</summary>
-    private Dictionary<long, List<DetectionResult>> LoadAllFindings(Microsoft.Data.Sqlite.SqliteConnection conn)
+    private Dictionary<long, List<DetectionResult>> LoadAllFindings(SqliteConnection conn)
     {
         // Unlike LoadFindings, this takes every detection with no id filter, so callers get
         // findings for files outside the rows they loaded too.
@@ -489,7 +488,7 @@ public sealed class CatalogRepository(CatalogDb db)
     /// <summary>Groups the Done rows of `rows` into events, one per (FolderId, EventKey), with one
     /// still per file and frame that has findings. <see cref="EventRow.EventId"/> is the event's
     /// lowest file id, which <see cref="GetEvent"/> uses to find it again.</summary>
-    private static List<EventRow> BuildEvents(List<CatalogRepository.FileRow> rows, Dictionary<long, List<DetectionResult>> findings, bool onlyWithFindings)
+    private static List<EventRow> BuildEvents(List<FileRow> rows, Dictionary<long, List<DetectionResult>> findings, bool onlyWithFindings)
     {
         var events = new List<EventRow>();
         // Deleted rows are dropped here, so events and stills only ever contain Done files.
@@ -608,9 +607,9 @@ public sealed class CatalogRepository(CatalogDb db)
         // Only Done rows count toward photo, video and sequence totals; Deleted rows feed only the
         // cleared counts.
         var live = rows.Where(r => r.Status == "Done").ToList();
-        int Kind(string kind, Func<CatalogRepository.FileRow, bool> pred) => live.Count(r => r.Kind == kind && pred(r));
-        bool Found(CatalogRepository.FileRow r) => findings.ContainsKey(r.Id);
-        bool Clean(CatalogRepository.FileRow r) => !Found(r);
+        int Kind(string kind, Func<FileRow, bool> pred) => live.Count(r => r.Kind == kind && pred(r));
+        bool Found(FileRow r) => findings.ContainsKey(r.Id);
+        bool Clean(FileRow r) => !Found(r);
         // Sequences are counted per event, not per still, the same way events are built.
         var events = BuildEvents(rows, findings, onlyWithFindings: false);
         // Sequences group live rows exactly as BuildEvents does. Every group is either clean (no
@@ -634,7 +633,7 @@ public sealed class CatalogRepository(CatalogDb db)
             EventsPerTag: byTag,
             RemovedPhotos: rows.Count(r => r.Kind == "Photo" && r.Status == "Deleted"),
             RemovedVideos: rows.Count(r => r.Kind == "Video" && r.Status == "Deleted"),
-            Errors: errors, 0);
+            Errors: errors, NotScanned: 0);
     }
 
     /// <summary>Every file row of a folder (or of all folders when null) for the cleanup page,

@@ -47,14 +47,14 @@ public readonly record struct Letterbox(int Width, int Height, float Scale, int 
     public SKBitmap Render(SKBitmap source)
     {
         // The caller owns and disposes the returned bitmap.
-        var canvas = new SKBitmap(new SKImageInfo(Width, Height, SKColorType.Rgba8888, SKAlphaType.Opaque));
-        using (var surface = new SKCanvas(canvas))
+        var bitmap = new SKBitmap(new SKImageInfo(Width, Height, SKColorType.Rgba8888, SKAlphaType.Opaque));
+        using (var canvas = new SKCanvas(bitmap))
         {
-            surface.Clear(new SKColor(114, 114, 114));
+            canvas.Clear(new SKColor(114, 114, 114));
             using var srcImage = SKImage.FromBitmap(source);
             var dst = new SKRect(PadX, PadY, PadX + NewW, PadY + NewH);
-            surface.DrawImage(srcImage, dst, new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear), paint: null);
+            canvas.DrawImage(srcImage, dst, new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear), paint: null);
         }
-        return canvas;
+        return bitmap;
     }
 }

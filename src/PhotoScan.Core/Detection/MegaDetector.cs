@@ -28,11 +28,11 @@ public sealed class MegaDetector : IDisposable
 
     public List<RawBox> Detect(SKBitmap image)
     {
-        var lb = Letterbox.For(image.Width, image.Height, 1280, 768);
-        using var canvas = lb.Render(image);
-        var d = new DenseTensor<float>(new[] { 1, 3, 768, 1280 }, false);
-        FillTensor(canvas, d.Buffer.Span, 983040);  // 768*1280
-        using var results = _session.Run(new[] { NamedOnnxValue.CreateFromTensor(_inputName, d) });
+        var lb = Letterbox.For(image.Width, image.Height, ModelManifest.MegaDetectorInputWidth, ModelManifest.MegaDetectorInputHeight);
+        using var padded = lb.Render(image);
+        var input = new DenseTensor<float>(new[] { 1, 3, ModelManifest.MegaDetectorInputHeight, ModelManifest.MegaDetectorInputWidth }, false);
+        FillTensor(padded, input.Buffer.Span, ModelManifest.MegaDetectorInputHeight * ModelManifest.MegaDetectorInputWidth);
+        using var results = _session.Run(new[] { NamedOnnxValue.CreateFromTensor(_inputName, input) });
         var output = results.First().AsTensor<float>();
         var dims = output.Dimensions;  // [1, N, 5 + classes]
         var total = dims[1];
@@ -67,7 +67,7 @@ public sealed class MegaDetector : IDisposable
                 flat[row], flat[row + 1], flat[row + 2], flat[row + 3],
                 image.Width, image.Height));
         }
-        return Nms.Apply(raw, 0.45f);
+        return Nms.Apply(raw, TagRules.NmsIou);
     }
 
     // Writes an RGBA bitmap into planar R, G, B floats in 0..1.

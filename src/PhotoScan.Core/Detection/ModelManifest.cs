@@ -101,11 +101,8 @@ public static class ModelManifest
         {
             // Only the MegaDetector file decides which folder is chosen; the other files are
             // checked later by Verify or VerifyPhone.
-            foreach (var candidate in new[]
-            {
-                Path.Combine(dir.FullName, "models"),
-            })
-                if (File.Exists(Path.Combine(candidate, MegaDetectorFile))) return candidate;
+            var candidate = Path.Combine(dir.FullName, "models");
+            if (File.Exists(Path.Combine(candidate, MegaDetectorFile))) return candidate;
         }
         // ObjectDetector.Load turns this null into an exception telling the user to run the
         // preparation script.

@@ -72,7 +72,7 @@ public sealed class ObjectDetector : IObjectDetector, IDisposable
             VehicleVerdict? verdict = null;
             // Only vehicle boxes MegaDetector scores at 0.5 or more are passed to the vehicle
             // model; every other box reaches TagRules without a verdict.
-            if (box.ClassId == MdClass.Vehicle && box.Score >= 0.5f)
+            if (box.ClassId == MdClass.Vehicle && box.Score >= TagRules.ConfidentScore)
                 verdict = _vehicles.Classify(image, box);
 
             // Decide can return null, and such a box adds nothing to the photo's results.

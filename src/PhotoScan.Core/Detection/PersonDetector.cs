@@ -5,7 +5,6 @@
  * in stride order 8, 16, 32. A row is decoded only when its person score reaches minScore, and the
  * kept boxes are then pruned with NMS at IoU 0.45.
  */
-using System.Linq;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using SkiaSharp;

@@ -41,11 +41,11 @@ public sealed class PhoneDetector : IObjectDetector
 
         // If the classifier fails to load, the detector already created is disposed before the
         // exception is rethrown, so its session is not left open.
-        var people = new PersonDetector(Path.Combine(modelsFolder, "yolox_s.onnx"));
+        var people = new PersonDetector(Path.Combine(modelsFolder, ModelManifest.PersonFile));
         try
         {
             return new PhoneDetector(people,
-                new SceneClassifier(Path.Combine(modelsFolder, "places365_resnet18.onnx")));
+                new SceneClassifier(Path.Combine(modelsFolder, ModelManifest.SceneFile)));
         }
         catch
         {

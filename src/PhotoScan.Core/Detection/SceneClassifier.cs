@@ -4,7 +4,6 @@
  * LandscapeProbability then sums the probabilities at the indices in
  * PhoneRules.LandscapeCategories, and each of those indices must lie inside the output array.
  */
-using System.Linq;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using SkiaSharp;

@@ -45,12 +45,12 @@ public sealed class VehicleClassifier : IDisposable
     internal VehicleScores ScoresForCrop(SKBitmap crop)
     {
         // Uses the same 640 input and BGR byte order with raw 0-255 values as PersonDetector.
-        var lb = Letterbox.For(crop.Width, crop.Height, 640);
+        var lb = Letterbox.For(crop.Width, crop.Height, ModelManifest.VehicleInputSize);
         using var padded = lb.Render(crop);
 
-        var input = new DenseTensor<float>([1, 3, 640, 640]);
+        var input = new DenseTensor<float>([1, 3, ModelManifest.VehicleInputSize, ModelManifest.VehicleInputSize]);
         var pixels = input.Buffer.Span;
-        var plane = 640 * 640;
+        var plane = ModelManifest.VehicleInputSize * ModelManifest.VehicleInputSize;
         var rgba = padded.GetPixelSpan();
         for (var i = 0; i < plane; i++)
         {
