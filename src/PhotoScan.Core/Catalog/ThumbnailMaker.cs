@@ -11,12 +11,12 @@ using SkiaSharp;
 
 /// <summary>
 /// Resizes an image to a small detail-grid JPEG under the catalog's Thumbs
-/// folder, named by the file's content hash (§7). Existing thumbnails are left
+/// folder, named by the file's content hash. Existing thumbnails are left
 /// alone. For a video, pass a representative frame as the image.
 /// </summary>
 public static class ThumbnailMaker
 {
-    /// <summary>Thumbnail width in pixels (§7.1); height follows the aspect ratio.</summary>
+    /// <summary>Thumbnail width in pixels; height follows the aspect ratio.</summary>
     public const int Width = 320;
 
     /// <summary>Full path of the thumbnail for a given content hash.</summary>
@@ -30,7 +30,7 @@ public static class ThumbnailMaker
     /// <summary>
     /// Writes a video frame at its own size (up to its native resolution) under
     /// the catalog's Video frames folder, named by the video's content hash and
-    /// the frame's index. Existing frames are left alone (§7).
+    /// the frame's index. Existing frames are left alone.
     /// </summary>
     public static void SaveFull(SKBitmap image, string folder, string name)
     {
@@ -44,7 +44,7 @@ public static class ThumbnailMaker
     }
 
     // Writes via a partial file + atomic rename. The shared "Skipped (already in
-    // catalog)" folder (§10.3) can ingest identical copies of one file in
+    // catalog)" folder can ingest identical copies of one file in
     // parallel; two threads that both saw this hash as missing would otherwise
     // write the same destination directly and could replace or corrupt one
     // another's frames.

@@ -12,15 +12,15 @@ using PhotoScan.Core.Catalog;
 namespace PhotoScan.Core.Cleanup;
 
 /// <summary>
-/// Step 2 of the clean-up flow: move an empty trail-cam card's *confirmed*
+/// Part of the clean-up flow: move an empty trail-cam card's *confirmed*
 /// files out of the way. Nature, vehicles and camera info on disk are never
-/// touched — they're still on the card, and step 3 does their archiving.
+/// touched — they're still on the card.
 ///
 /// A file is moved only when its scan finished cleanly and recorded zero
-/// findings (VISION.md §6 #2: never delete anything that still needs a human
+/// findings (never delete anything that still needs a human
 /// decision). Whole event groups qualify or not together: one empty picture in
 /// a group of animal-filled ones means somebody's photos are in there, so the
-/// group stays untouched (§6 #6 — a modifier never acts on its own).
+/// group stays untouched (a modifier never acts on its own).
 ///
 /// Takes the repository (data) and the recycler (filesystem) rather than
 /// scanning for scan-folder roots itself, so it's testable without the UI.
@@ -63,7 +63,7 @@ public sealed class EmptyCleanup
             // groupsWithFindings but never appears in the skipped list.
             if (present.Any(f => f.HasFindings))
             {
-                // Contains animals/vehicles/GPS — fine, leave it untouched (§6).
+                // Contains animals/vehicles/GPS — fine, leave it untouched.
                 groupsWithFindings++;
                 continue;
             }
@@ -90,10 +90,10 @@ public sealed class EmptyCleanup
     }
 
     /// <summary>
-    /// Move an explicit set of photos to the recycle bin (step 4 of the
-    /// clean-up flow — the manual photo-review page). Unlike
+    /// Move an explicit set of photos to the recycle bin (the manual
+    /// photo-review page). Unlike
     /// <see cref="Preview"/> there's no "empty" qualification: the user picked
-    /// these individual photos. But VISION.md §6 #2 still holds in spirit —
+    /// these individual photos. But the rule against deleting unchecked files holds in spirit —
     /// nothing moves without an explicit, contemporaneous human choice, and
     /// <see cref="Run"/> re-verifies every file is still exactly as scanned
     /// before touching it.
@@ -115,7 +115,7 @@ public sealed class EmptyCleanup
     }
 
     /// <summary>
-    /// Move whole event batches to the recycle bin (step 4, split review). The
+    /// Move whole event batches to the recycle bin (split review). The
     /// split review works batch by batch, so unlike the old photo tile review
     /// the split unit IS the clean-up unit — no distinction between "group" and
     /// "file" left. Names, but unlike <see cref="Preview"/>, doesn't apply the

@@ -1,6 +1,6 @@
 namespace PhotoScan.Core.Cleanup;
 
-/// <summary>Moves a file of a Main/Cameras source to the Recycle Bin for the cleanup pass (§15.2).</summary>
+/// <summary>Moves a file of a Main/Cameras source to the Recycle Bin for the cleanup pass.</summary>
 public interface IRecycler
 {
     /// <summary>Null when the path can be recycled; otherwise the displayable reason why not.</summary>
