@@ -40,7 +40,7 @@ public sealed class AppState : IDisposable
     /// <summary>
     /// Same as _detector, but for Phone scans.
     /// </summary>
-    private PhotoScan.Core.Detection.PhoneDetector? _phone;
+    private PhoneDetector? _phone;
     /// <summary>
     /// Replaced at every StartScan, so a pause left over from an earlier scan never blocks a new
     /// one. Paused reads whichever gate is current.
@@ -88,8 +88,8 @@ public sealed class AppState : IDisposable
         var cleanup = new EmptyCleanup(Repo, new FolderRecycler());
         // Preview only works out which items would be removed. Nothing moves until Run is called.
         var preview = cleanup.Preview(folderId,
-            PhotoScan.Core.Detection.ModelManifest.ModelKey,
-            PhotoScan.Core.Detection.ModelManifest.VideoKey);
+            ModelManifest.ModelKey,
+            ModelManifest.VideoKey);
 
         // With nothing to remove, Run is never called and LastCleanup stays null.
         if (preview.Items.Count == 0) return null;
@@ -217,7 +217,7 @@ public sealed class AppState : IDisposable
 
                 if (source == "Phone")
                 {
-                    detector = _phone ??= PhotoScan.Core.Detection.PhoneDetector.Load();
+                    detector = _phone ??= PhoneDetector.Load();
                     VideoNotice = null;
                 }
                 else

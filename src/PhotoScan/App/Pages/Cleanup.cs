@@ -904,7 +904,7 @@ public class Cleanup : ComponentBase
     /// Empty or non-numeric filter text yields null, which Preview passes on as no folder filter.
     /// </summary>
     private long? FolderId =>
-        long.TryParse(_folderText, out var id) ? id : (long?)null;
+        long.TryParse(_folderText, out var id) ? id : null;
 
     /// <summary>The scans to show on the current page.</summary>
     private IEnumerable<Group> PageGroups => _groups.Skip(_page * PageSize).Take(PageSize);

@@ -7,6 +7,7 @@
  * takes two clicks: the first marks that row by its Id, and the second does the clearing.
  */
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using PhotoScan.App.Components;
 using PhotoScan.Core.Catalog;
 using PhotoScan.Core.Detection;
@@ -54,166 +55,166 @@ public class Settings : ComponentBase
     /// The first number in each builder call is a fixed sequence number that Blazor uses to match
     /// elements between renders. When editing, keep them distinct and in order.
     /// </summary>
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder) {
-        __builder.AddMarkupContent(0, "<div class=\"step-header\"><div class=\"step-of\">Settings</div>\n    <h1>Models, rules and saved folders</h1>\n    <p>These are fixed, so the same picture always gets the same answer. To change a rule, the program itself is updated and every picture is scanned again.</p></div>\n\n");
+    protected override void BuildRenderTree(RenderTreeBuilder builder) {
+        builder.AddMarkupContent(0, "<div class=\"step-header\"><div class=\"step-of\">Settings</div>\n    <h1>Models, rules and saved folders</h1>\n    <p>These are fixed, so the same picture always gets the same answer. To change a rule, the program itself is updated and every picture is scanned again.</p></div>\n\n");
         // The alert takes _error as its message. Its dismiss callback clears _error, and
         // EventCallback re-renders the page afterwards.
-        __builder.OpenComponent<PhotoScan.App.Components.AlertCard>(1);
-        __builder.AddComponentParameter(2, "Message", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.String>(_error));
-        __builder.AddComponentParameter(3, "OnDismiss", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this,
+        builder.OpenComponent<AlertCard>(1);
+        builder.AddComponentParameter(2, "Message", _error);
+        builder.AddComponentParameter(3, "OnDismiss", EventCallback.Factory.Create(this,
             () => _error = null
-        )));
-        __builder.CloseComponent();
-        __builder.AddMarkupContent(4, "\n\n");
-        __builder.OpenElement(5, "div");
-        __builder.AddAttribute(6, "class", "card");
-        __builder.AddMarkupContent(7, "<h2>Detection models</h2>\n    ");
-        __builder.OpenElement(8, "div");
-        __builder.AddAttribute(9, "class", "kv");
-        __builder.AddMarkupContent(10, "<div class=\"k\">Finds animals, people and vehicles</div>");
-        __builder.OpenElement(11, "div");
-        __builder.AddContent(12, "MegaDetector v5a (");
-        __builder.AddContent(13, "md_v5a_1280x768.onnx");
-        __builder.AddContent(14, ")");
-        __builder.CloseElement();
-        __builder.AddMarkupContent(15, "\n        ");
-        __builder.AddMarkupContent(16, "<div class=\"k\">Tells a truck from other vehicles</div>");
-        __builder.OpenElement(17, "div");
-        __builder.AddContent(18, "YOLOX-x (");
-        __builder.AddContent(19, "yolox_x.onnx");
-        __builder.AddContent(20, ")");
-        __builder.CloseElement();
-        __builder.AddMarkupContent(21, "\n        ");
-        __builder.AddMarkupContent(22, "<div class=\"k\">Model key stored with every result</div>");
-        __builder.OpenElement(23, "div");
-        __builder.AddAttribute(24, "class", "path");
+        ));
+        builder.CloseComponent();
+        builder.AddMarkupContent(4, "\n\n");
+        builder.OpenElement(5, "div");
+        builder.AddAttribute(6, "class", "card");
+        builder.AddMarkupContent(7, "<h2>Detection models</h2>\n    ");
+        builder.OpenElement(8, "div");
+        builder.AddAttribute(9, "class", "kv");
+        builder.AddMarkupContent(10, "<div class=\"k\">Finds animals, people and vehicles</div>");
+        builder.OpenElement(11, "div");
+        builder.AddContent(12, "MegaDetector v5a (");
+        builder.AddContent(13, ModelManifest.MegaDetectorFile);
+        builder.AddContent(14, ")");
+        builder.CloseElement();
+        builder.AddMarkupContent(15, "\n        ");
+        builder.AddMarkupContent(16, "<div class=\"k\">Tells a truck from other vehicles</div>");
+        builder.OpenElement(17, "div");
+        builder.AddContent(18, "YOLOX-x (");
+        builder.AddContent(19, ModelManifest.VehicleFile);
+        builder.AddContent(20, ")");
+        builder.CloseElement();
+        builder.AddMarkupContent(21, "\n        ");
+        builder.AddMarkupContent(22, "<div class=\"k\">Model key stored with every result</div>");
+        builder.OpenElement(23, "div");
+        builder.AddAttribute(24, "class", "path");
         // Shows the model key that, by the label's wording, is stored with every result.
-        __builder.AddContent(25,
+        builder.AddContent(25,
             ModelManifest.ModelKey
         );
-        __builder.CloseElement();
-        __builder.AddMarkupContent(26, "\n        ");
-        __builder.AddMarkupContent(27, "<div class=\"k\">Model files</div>");
-        __builder.OpenElement(28, "div");
-        __builder.AddAttribute(29, "class", "path");
+        builder.CloseElement();
+        builder.AddMarkupContent(26, "\n        ");
+        builder.AddMarkupContent(27, "<div class=\"k\">Model files</div>");
+        builder.OpenElement(28, "div");
+        builder.AddAttribute(29, "class", "path");
         // FindModelsFolder is called on every render. A null result shows the words "not found"
         // instead of a path.
-        __builder.AddContent(30,
+        builder.AddContent(30,
             ModelManifest.FindModelsFolder() ?? "not found"
         );
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
 
         // A reported problem wins over success. The green panel needs both a finished check and a
         // null problem.
         if (_modelProblem != null)
         {
-            __builder.OpenElement(31, "div");
-            __builder.AddAttribute(32, "class", "panel warn");
-            __builder.AddAttribute(33, "style", "margin-top:12px");
-            __builder.AddContent(34,
+            builder.OpenElement(31, "div");
+            builder.AddAttribute(32, "class", "panel warn");
+            builder.AddAttribute(33, "style", "margin-top:12px");
+            builder.AddContent(34,
                 _modelProblem
             );
-            __builder.CloseElement();
+            builder.CloseElement();
         }
         else if (_checked)
         {
-            __builder.AddMarkupContent(35, "<div class=\"panel ok\" style=\"margin-top:12px\">Both model files are present and match the approved versions.</div>");
+            builder.AddMarkupContent(35, "<div class=\"panel ok\" style=\"margin-top:12px\">Both model files are present and match the approved versions.</div>");
         }
 
-        __builder.OpenElement(36, "div");
-        __builder.AddAttribute(37, "class", "actions");
-        __builder.AddAttribute(38, "style", "margin-top:12px");
-        __builder.OpenElement(39, "button");
-        __builder.AddAttribute(40, "type", "button");
-        __builder.AddAttribute(41, "class", "btn btn-secondary btn-small");
+        builder.OpenElement(36, "div");
+        builder.AddAttribute(37, "class", "actions");
+        builder.AddAttribute(38, "style", "margin-top:12px");
+        builder.OpenElement(39, "button");
+        builder.AddAttribute(40, "type", "button");
+        builder.AddAttribute(41, "class", "btn btn-secondary btn-small");
         // Clicking runs CheckModels. Because the callback is created through
         // EventCallback.Factory, Blazor renders the page again after the returned task completes.
-        __builder.AddAttribute(42, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this,
+        builder.AddAttribute(42, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this,
             CheckModels
         ));
         // Stays disabled while a check is running, so the user cannot start a second check that
         // would overlap the first.
-        __builder.AddAttribute(43, "disabled",
+        builder.AddAttribute(43, "disabled",
             _checking
         );
-        __builder.AddContent(44, "Check the model files");
-        __builder.CloseElement();
+        builder.AddContent(44, "Check the model files");
+        builder.CloseElement();
 
         if (_checking)
         {
-            __builder.OpenComponent<PhotoScan.App.Components.Spinner>(45);
-            __builder.AddComponentParameter(46, "Text", (object)"Checking the files...");
-            __builder.CloseComponent();
+            builder.OpenComponent<Spinner>(45);
+            builder.AddComponentParameter(46, "Text", "Checking the files...");
+            builder.CloseComponent();
         }
 
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.AddMarkupContent(47, "\n\n");
-        __builder.OpenElement(48, "div");
-        __builder.AddAttribute(49, "class", "card");
-        __builder.AddMarkupContent(50, "<h2>What counts as what</h2>\n    ");
-        __builder.OpenElement(51, "div");
-        __builder.AddAttribute(52, "class", "kv");
-        __builder.AddMarkupContent(53, "<div class=\"k\">Firm finding</div>");
-        __builder.OpenElement(54, "div");
-        __builder.AddContent(55, "score of ");
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(47, "\n\n");
+        builder.OpenElement(48, "div");
+        builder.AddAttribute(49, "class", "card");
+        builder.AddMarkupContent(50, "<h2>What counts as what</h2>\n    ");
+        builder.OpenElement(51, "div");
+        builder.AddAttribute(52, "class", "kv");
+        builder.AddMarkupContent(53, "<div class=\"k\">Firm finding</div>");
+        builder.OpenElement(54, "div");
+        builder.AddContent(55, "score of ");
         // "P0" formats the fraction as a whole percentage in the current culture, so 0.5f shows as
-        // about "50%". These figures are literals written into the page.
-        __builder.AddContent(56, 0.5f.ToString("P0"));
-        __builder.AddContent(57, " or more: Truck, Person or Animal");
-        __builder.CloseElement();
-        __builder.AddMarkupContent(58, "\n        ");
-        __builder.AddMarkupContent(59, "<div class=\"k\">Truck</div>");
-        __builder.OpenElement(60, "div");
-        __builder.AddContent(61, "a vehicle that the second model calls a truck (at least ");
-        __builder.AddContent(62, 0.25f.ToString("P0"));
-        __builder.AddContent(63, " sure). Cars, buses, motorbikes and bicycles are listed as Other.");
-        __builder.CloseElement();
-        __builder.AddMarkupContent(64, "\n        ");
-        __builder.AddMarkupContent(65, "<div class=\"k\">Uncertain</div>");
-        __builder.OpenElement(66, "div");
-        __builder.AddContent(67, "score from ");
-        __builder.AddContent(68, 0.2f.ToString("P0"));
-        __builder.AddContent(69, " to ");
-        __builder.AddContent(70, 0.5f.ToString("P0"));
-        __builder.AddContent(71, ": listed as Other, marked \"");
-        __builder.AddContent(72, "uncertain: check");
-        __builder.AddContent(73, "\"");
-        __builder.CloseElement();
-        __builder.AddMarkupContent(74, "\n        ");
-        __builder.AddMarkupContent(75, "<div class=\"k\">Empty</div>");
-        __builder.OpenElement(76, "div");
-        __builder.AddContent(77, "nothing at ");
-        __builder.AddContent(78, 0.2f.ToString("P0"));
-        __builder.AddContent(79, " or more: the picture is not listed");
-        __builder.CloseElement();
-        __builder.AddMarkupContent(80, "\n        ");
-        __builder.AddMarkupContent(81, "<div class=\"k\">Rules version</div>");
-        __builder.OpenElement(82, "div");
-        __builder.AddContent(83, (object)3);
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.AddMarkupContent(84, "\n\n");
-        __builder.OpenElement(85, "div");
-        __builder.AddAttribute(86, "class", "card");
-        __builder.AddMarkupContent(87, "<h2>Saved folders</h2>");
+        // about "50%". These figures come from TagRules.
+        builder.AddContent(56, TagRules.ConfidentScore.ToString("P0"));
+        builder.AddContent(57, " or more: Truck, Person or Animal");
+        builder.CloseElement();
+        builder.AddMarkupContent(58, "\n        ");
+        builder.AddMarkupContent(59, "<div class=\"k\">Truck</div>");
+        builder.OpenElement(60, "div");
+        builder.AddContent(61, "a vehicle that the second model calls a truck (at least ");
+        builder.AddContent(62, TagRules.TruckScore.ToString("P0"));
+        builder.AddContent(63, " sure). Cars, buses, motorbikes and bicycles are listed as Other.");
+        builder.CloseElement();
+        builder.AddMarkupContent(64, "\n        ");
+        builder.AddMarkupContent(65, "<div class=\"k\">Uncertain</div>");
+        builder.OpenElement(66, "div");
+        builder.AddContent(67, "score from ");
+        builder.AddContent(68, TagRules.UncertainScore.ToString("P0"));
+        builder.AddContent(69, " to ");
+        builder.AddContent(70, TagRules.ConfidentScore.ToString("P0"));
+        builder.AddContent(71, ": listed as Other, marked \"");
+        builder.AddContent(72, TagRules.UncertainNote);
+        builder.AddContent(73, "\"");
+        builder.CloseElement();
+        builder.AddMarkupContent(74, "\n        ");
+        builder.AddMarkupContent(75, "<div class=\"k\">Empty</div>");
+        builder.OpenElement(76, "div");
+        builder.AddContent(77, "nothing at ");
+        builder.AddContent(78, TagRules.UncertainScore.ToString("P0"));
+        builder.AddContent(79, " or more: the picture is not listed");
+        builder.CloseElement();
+        builder.AddMarkupContent(80, "\n        ");
+        builder.AddMarkupContent(81, "<div class=\"k\">Rules version</div>");
+        builder.OpenElement(82, "div");
+        builder.AddContent(83, TagRules.Version);
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(84, "\n\n");
+        builder.OpenElement(85, "div");
+        builder.AddAttribute(86, "class", "card");
+        builder.AddMarkupContent(87, "<h2>Saved folders</h2>");
 
         // Checks the list's count only. An empty repository result and the initial empty list both
         // lead to the "No folder has been scanned yet" text.
         if (_folders.Count == 0)
         {
-            __builder.AddMarkupContent(88, "<div class=\"muted\">No folder has been scanned yet.</div>");
+            builder.AddMarkupContent(88, "<div class=\"muted\">No folder has been scanned yet.</div>");
         }
         else
         {
-            __builder.OpenElement(89, "div");
-            __builder.AddAttribute(90, "class", "table-wrap");
-            __builder.OpenElement(91, "table");
-            __builder.AddAttribute(92, "class", "ranges");
-            __builder.AddMarkupContent(93, "<thead><tr><th>Folder</th><th>Last scan</th><th class=\"num\">Scanned</th><th class=\"num\">With findings</th><th></th></tr></thead>\n                ");
-            __builder.OpenElement(94, "tbody");
+            builder.OpenElement(89, "div");
+            builder.AddAttribute(90, "class", "table-wrap");
+            builder.OpenElement(91, "table");
+            builder.AddAttribute(92, "class", "ranges");
+            builder.AddMarkupContent(93, "<thead><tr><th>Folder</th><th>Last scan</th><th class=\"num\">Scanned</th><th class=\"num\">With findings</th><th></th></tr></thead>\n                ");
+            builder.OpenElement(94, "tbody");
 
             foreach (var f in _folders)
             {
@@ -221,133 +222,133 @@ public class Settings : ComponentBase
                 // folder.
                 var folder = f;
 
-                __builder.OpenElement(95, "tr");
-                __builder.OpenElement(96, "td");
-                __builder.AddAttribute(97, "class", "path");
-                __builder.AddContent(98,
+                builder.OpenElement(95, "tr");
+                builder.OpenElement(96, "td");
+                builder.AddAttribute(97, "class", "path");
+                builder.AddContent(98,
                     f.Path
                 );
-                __builder.CloseElement();
-                __builder.AddMarkupContent(99, "\n                        ");
-                __builder.OpenElement(100, "td");
+                builder.CloseElement();
+                builder.AddMarkupContent(99, "\n                        ");
+                builder.OpenElement(100, "td");
 
                 DateTime when;
 
                 // RoundtripKind keeps the UTC kind of a value such as one ending in "Z", and
                 // ToLocalTime then shifts it to the user's clock. A null or unparsable LastScanUtc
                 // makes TryParse return false, and the cell shows "not finished".
-                __builder.AddContent(101,
+                builder.AddContent(101,
                     DateTime.TryParse(f.LastScanUtc, null, System.Globalization.DateTimeStyles.RoundtripKind, out when)
                         ? when.ToLocalTime().ToString("d MMM yyyy HH:mm")
                         : "not finished"
                 );
-                __builder.CloseElement();
-                __builder.AddMarkupContent(102, "\n                        ");
-                __builder.OpenElement(103, "td");
-                __builder.AddAttribute(104, "class", "num");
+                builder.CloseElement();
+                builder.AddMarkupContent(102, "\n                        ");
+                builder.OpenElement(103, "td");
+                builder.AddAttribute(104, "class", "num");
                 // "N0" adds group separators and no decimals, so 12345 becomes "12,345" in an
                 // English culture.
-                __builder.AddContent(105,
+                builder.AddContent(105,
                     f.FilesScanned.ToString("N0")
                 );
-                __builder.CloseElement();
-                __builder.AddMarkupContent(106, "\n                        ");
-                __builder.OpenElement(107, "td");
-                __builder.AddAttribute(108, "class", "num");
-                __builder.AddContent(109,
+                builder.CloseElement();
+                builder.AddMarkupContent(106, "\n                        ");
+                builder.OpenElement(107, "td");
+                builder.AddAttribute(108, "class", "num");
+                builder.AddContent(109,
                     f.FilesWithFindings.ToString("N0")
                 );
-                __builder.CloseElement();
-                __builder.AddMarkupContent(110, "\n                        ");
-                __builder.OpenElement(111, "td");
+                builder.CloseElement();
+                builder.AddMarkupContent(110, "\n                        ");
+                builder.OpenElement(111, "td");
 
                 // This row is awaiting confirmation. It shows the real clear button and a Cancel
                 // button that only resets _confirmId.
                 if (_confirmId == f.Id)
                 {
-                    __builder.OpenElement(112, "button");
-                    __builder.AddAttribute(113, "type", "button");
-                    __builder.AddAttribute(114, "class", "btn btn-small");
-                    __builder.AddAttribute(115, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this,
+                    builder.OpenElement(112, "button");
+                    builder.AddAttribute(113, "type", "button");
+                    builder.AddAttribute(114, "class", "btn btn-small");
+                    builder.AddAttribute(115, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this,
                         () => Clear(folder)
                     ));
                     // Clearing is blocked while AppState reports that a scan is running. Cancel
                     // stays enabled.
-                    __builder.AddAttribute(116, "disabled",
+                    builder.AddAttribute(116, "disabled",
                         State.Scanning
                     );
-                    __builder.AddContent(117, "Yes, forget this folder\'s results");
-                    __builder.CloseElement();
-                    __builder.AddMarkupContent(118, "\n                                ");
-                    __builder.OpenElement(119, "button");
-                    __builder.AddAttribute(120, "type", "button");
-                    __builder.AddAttribute(121, "class", "btn btn-secondary btn-small");
-                    __builder.AddAttribute(122, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this,
+                    builder.AddContent(117, "Yes, forget this folder\'s results");
+                    builder.CloseElement();
+                    builder.AddMarkupContent(118, "\n                                ");
+                    builder.OpenElement(119, "button");
+                    builder.AddAttribute(120, "type", "button");
+                    builder.AddAttribute(121, "class", "btn btn-secondary btn-small");
+                    builder.AddAttribute(122, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this,
                         () => _confirmId = null
                     ));
-                    __builder.AddContent(123, "Cancel");
-                    __builder.CloseElement();
+                    builder.AddContent(123, "Cancel");
+                    builder.CloseElement();
                 }
                 else
                 {
-                    __builder.OpenElement(124, "button");
-                    __builder.AddAttribute(125, "type", "button");
-                    __builder.AddAttribute(126, "class", "btn btn-secondary btn-small");
-                    __builder.AddAttribute(127, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this,
+                    builder.OpenElement(124, "button");
+                    builder.AddAttribute(125, "type", "button");
+                    builder.AddAttribute(126, "class", "btn btn-secondary btn-small");
+                    builder.AddAttribute(127, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this,
                         () => _confirmId = folder.Id
                     ));
                     // The first click only records this folder's Id. That swaps the row to the
                     // confirm buttons and moves the confirm state away from any other row.
-                    __builder.AddAttribute(128, "disabled",
+                    builder.AddAttribute(128, "disabled",
                         State.Scanning
                     );
-                    __builder.AddContent(129, "Clear results");
-                    __builder.CloseElement();
+                    builder.AddContent(129, "Clear results");
+                    builder.CloseElement();
                 }
 
-                __builder.CloseElement();
-                __builder.CloseElement();
+                builder.CloseElement();
+                builder.CloseElement();
             }
 
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.AddMarkupContent(130, "\n        ");
-            __builder.AddMarkupContent(131, "<div class=\"muted\">Clearing only forgets the list and its small pictures. The photos in the folder are never touched.</div>");
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.AddMarkupContent(130, "\n        ");
+            builder.AddMarkupContent(131, "<div class=\"muted\">Clearing only forgets the list and its small pictures. The photos in the folder are never touched.</div>");
         }
 
-        __builder.CloseElement();
-        __builder.AddMarkupContent(132, "\n\n");
-        __builder.OpenElement(133, "div");
-        __builder.AddAttribute(134, "class", "card");
-        __builder.AddMarkupContent(135, "<h2>Where things are kept</h2>\n    ");
-        __builder.OpenElement(136, "div");
-        __builder.AddAttribute(137, "class", "kv");
-        __builder.AddMarkupContent(138, "<div class=\"k\">Saved list</div>");
-        __builder.OpenElement(139, "div");
-        __builder.AddAttribute(140, "class", "path");
+        builder.CloseElement();
+        builder.AddMarkupContent(132, "\n\n");
+        builder.OpenElement(133, "div");
+        builder.AddAttribute(134, "class", "card");
+        builder.AddMarkupContent(135, "<h2>Where things are kept</h2>\n    ");
+        builder.OpenElement(136, "div");
+        builder.AddAttribute(137, "class", "kv");
+        builder.AddMarkupContent(138, "<div class=\"k\">Saved list</div>");
+        builder.OpenElement(139, "div");
+        builder.AddAttribute(140, "class", "path");
         // These paths are read from the repository's database object on every render.
-        __builder.AddContent(141,
+        builder.AddContent(141,
             State.Repo.Db.DbPath
         );
-        __builder.CloseElement();
-        __builder.AddMarkupContent(142, "\n        ");
-        __builder.AddMarkupContent(143, "<div class=\"k\">Small pictures</div>");
-        __builder.OpenElement(144, "div");
-        __builder.AddAttribute(145, "class", "path");
-        __builder.AddContent(146,
+        builder.CloseElement();
+        builder.AddMarkupContent(142, "\n        ");
+        builder.AddMarkupContent(143, "<div class=\"k\">Small pictures</div>");
+        builder.OpenElement(144, "div");
+        builder.AddAttribute(145, "class", "path");
+        builder.AddContent(146,
             State.Repo.Db.ThumbsFolder
         );
-        __builder.CloseElement();
-        __builder.AddMarkupContent(147, "\n        ");
-        __builder.AddMarkupContent(148, "<div class=\"k\">Version</div>");
-        __builder.OpenElement(149, "div");
-        __builder.AddContent(150,
+        builder.CloseElement();
+        builder.AddMarkupContent(147, "\n        ");
+        builder.AddMarkupContent(148, "<div class=\"k\">Version</div>");
+        builder.OpenElement(149, "div");
+        builder.AddContent(150,
             BuildInfo.VersionText
         );
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
     }
 
     /// <summary>

@@ -106,8 +106,8 @@ public class Viewer : ComponentBase, IAsyncDisposable
     /// With ViewIds [7, 12, 30] and Id 12, _index is 1, so PrevId is 7 and NextId is 30; with Id
     /// 30, NextId is null and Next is disabled. With _index -1, both are null.
     /// </summary>
-    private long? PrevId => _index > 0 ? State.ViewIds[_index - 1] : (long?)null;
-    private long? NextId => _index >= 0 && _index < State.ViewIds.Count - 1 ? State.ViewIds[_index + 1] : (long?)null;
+    private long? PrevId => _index > 0 ? State.ViewIds[_index - 1] : null;
+    private long? NextId => _index >= 0 && _index < State.ViewIds.Count - 1 ? State.ViewIds[_index + 1] : null;
 
     /// <summary>
     /// Draws, in order, the bar, the alert card, the delete prompt, and then one of three things:
